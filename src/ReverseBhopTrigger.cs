@@ -41,9 +41,11 @@ namespace Celeste.Mod.hELPER
         {
             base.Awake(scene);
             ReverseBhopController roomController = scene.Entities.FindFirst<ReverseBhopController>();
-            // Every trigger in the room shares the first controller found. If none exists, each
-            // trigger creates its own. Later Awake calls return false and keep the first
+            // Every trigger in the room shares the first controller found. If none exists, one is
+            // created and added to the room. Later Awake calls return false and keep the first
             // registration.
+            if (roomController == null)
+                scene.Add(roomController = new ReverseBhopController(Vector2.Zero, false));
             scene.Entities.FindAll<ReverseBhopTrigger>().ForEach(t => t.RegisterController(roomController));
         }
 
