@@ -65,8 +65,6 @@ namespace MonoMod.Cil
                     case FieldInfo field: il.Emit(op, field); break;
                     case MethodInfo callee: il.Emit(op, callee); break;
                     case float value: il.Emit(op, value); break;
-                    case int value: il.Emit(op, value); break;
-                    case sbyte value: il.Emit(op, value); break;
                     case Delegate d: EmitCall(il, d); break;
                     default: throw new NotSupportedException($"{instr.OpCode} {instr.Operand}");
                 }

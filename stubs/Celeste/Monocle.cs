@@ -58,8 +58,8 @@ namespace Monocle
             Position = position;
         }
 
-        public float X { get => Position.X; set => Position.X = value; }
-        public float Y { get => Position.Y; set => Position.Y = value; }
+        public float X => Position.X;
+        public float Y => Position.Y;
         public float Width => Collider?.Width ?? 0;
         public float Height => Collider?.Height ?? 0;
 
@@ -112,12 +112,10 @@ namespace Monocle
     {
         public Entity Entity { get; internal set; }
         public bool Active;
-        public bool Visible;
 
         public Component(bool active, bool visible)
         {
             Active = active;
-            Visible = visible;
         }
 
         public Scene Scene => Entity?.Scene;
@@ -233,16 +231,7 @@ namespace Monocle
 
         public static Tween Create(TweenMode mode, Ease.Easer easer = null, float duration = 1f, bool start = false)
         {
-            Tween tween = new Tween { Mode = mode, Easer = easer, Duration = duration };
-            if (start)
-                tween.Start();
-            return tween;
-        }
-
-        public void Start()
-        {
-            TimeLeft = Duration;
-            Active = true;
+            return new Tween { Mode = mode, Easer = easer, Duration = duration, TimeLeft = duration, Active = start };
         }
 
         public void Stop() => Active = false;
