@@ -142,7 +142,8 @@ namespace MonoMod.Cil
 
         public ILCursor EmitDelegate<T>(T d) where T : Delegate
         {
-            ILContext.Delegates.Add(d);
+            if (!ILContext.Delegates.Contains(d))
+                ILContext.Delegates.Add(d);
             return Insert(OpCodes.Call, d);
         }
 
