@@ -28,9 +28,9 @@ namespace Celeste.Mod.hELPER
             watchedFlag = data.Attr("watchedFlag", "");
             easingDuration = data.Float("easingDuration");
             // The easing is looked up by name as a public static field of Ease. An unknown name
-            // leaves easer null.
+            // falls back to Linear.
             easer = (Ease.Easer) typeof(Ease).GetField(data.Attr("easing", ""), BindingFlags.Static | BindingFlags.Public)
-                                             ?.GetValue(null);
+                                             ?.GetValue(null) ?? Ease.Linear;
             flipped = data.Bool("flipped");
             // reversed is still false here, so the beam starts at the t=0 end: -LightWidth/2
             // unflipped, or +LightWidth/2 when flipped.

@@ -61,12 +61,12 @@ namespace Tests
         [Fact]
         public void CustomDecalTakesItsImageFromTheDataAndKillsOnTouch()
         {
-            Level level = Room(Data("CustomDecal", 40, 40, 0, 0, ("decalPath", "box"), ("decalOrigin", "BottomRight"), ("flipY", true), ("rotation", 0.5f), ("depth", 7)));
+            Level level = Room(Data("CustomDecal", 40, 40, 0, 0, ("decalPath", "box"), ("decalOrigin", "BottomMiddle"), ("flipY", true), ("rotation", 0.5f), ("depth", 7)));
             CustomDecal decal = level.Entities.FindFirst<CustomDecal>();
             Image image = decal.Components.OfType<Image>().Single();
-            Assert.Equal((new Vector2(-16, 8), false, true, 0.5f, 7), (image.Origin, image.FlipX, image.FlipY, image.Rotation, decal.Depth));
-            Assert.False(MoveTo(level, 32, 47).Dead);
-            Assert.True(MoveTo(level, 32, 60).Dead);
+            Assert.Equal((new Vector2(8, 8), false, true, 0.5f, 7), (image.Origin, image.FlipX, image.FlipY, image.Rotation, decal.Depth));
+            Assert.False(MoveTo(level, 40, 60).Dead);
+            Assert.True(MoveTo(level, 40, 38).Dead);
         }
 
         [Fact]

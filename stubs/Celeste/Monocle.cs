@@ -261,8 +261,8 @@ namespace Monocle
         public static readonly Easer SineInOut = t => (1 - (float)Math.Cos(t * Math.PI)) / 2;
 
         /// <summary>
-        /// Runs an easing backwards in value: 1 - easer(t). A null easer counts as Linear.
+        /// Runs an easing backwards in value: 1 - easer(t).
         /// </summary>
-        public static Easer Invert(Easer easer) => t => 1 - (easer?.Invoke(t) ?? t);
+        public static Easer Invert(Easer easer) => t => 1 - easer(t);
     }
 }
