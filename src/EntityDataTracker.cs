@@ -34,15 +34,11 @@ namespace Celeste.Mod.hELPER
 
             // Names are only checked when no IDs are given, so useNames stays false whenever IDs
             // are present. tracked is allocated only if one of the two is non-empty.
-            bool a = this.IDs != null && this.IDs.Any();
-            bool b = a;
-            useIDs = a;
-            if (!b)
+            useIDs = this.IDs != null && this.IDs.Any();
+            if (!useIDs)
             {
-                bool c = this.names != null && this.names.Any();
-                bool d = c;
-                useNames = c;
-                if (!d)
+                useNames = this.names != null && this.names.Any();
+                if (!useNames)
                 {
                     return;
                 }
@@ -54,7 +50,7 @@ namespace Celeste.Mod.hELPER
         /// Entities are matched by exact position equality with the placement data. Every entity at
         /// that spot matches, and one that has moved does not.
         /// </summary>
-        private static IEnumerable<Entity> findEntityFromData(Level level, EntityData data)
+        private static IEnumerable<Entity> findEntitiesFromData(Level level, EntityData data)
         {
             return from e in level.Entities
                    where e.Position == data.Position + level.LevelOffset
@@ -67,42 +63,42 @@ namespace Celeste.Mod.hELPER
             // This needs the owner to already be in a Level, and it reads only the session's
             // current room data.
             Level level = SceneAs<Level>();
-            var checkpointdata = level.Session.LevelData.Entities;
-            IEnumerable<Entity> list = null;
-            IEnumerable<Entity> list2 = null;
+            var roomEntityData = level.Session.LevelData.Entities;
+            IEnumerable<Entity> foundByID = null;
+            IEnumerable<Entity> foundByName = null;
             if (useIDs)
             {
-                list = from data in checkpointdata
-                       where IDs.Contains(data.ID)
-                       from e in findEntityFromData(level, data)
-                       select e;
+                foundByID = from data in roomEntityData
+                            where IDs.Contains(data.ID)
+                            from e in findEntitiesFromData(level, data)
+                            select e;
             }
 
             if (useNames)
             {
-                list2 = from data in checkpointdata
-                        where names.Contains(data.Name)
-                        from e in findEntityFromData(level, data)
-                        select e;
+                foundByName = from data in roomEntityData
+                              where names.Contains(data.Name)
+                              from e in findEntitiesFromData(level, data)
+                              select e;
             }
-            if (list == null && list2 == null)
+            if (foundByID == null && foundByName == null)
             {
                 return;
             }
 
-            if (list == null)
+            if (foundByID == null)
             {
-                tracked = list2.ToList();
+                tracked = foundByName.ToList();
                 return;
             }
 
-            if (list2 == null)
+            if (foundByName == null)
             {
-                tracked = list.ToList();
+                tracked = foundByID.ToList();
                 return;
             }
             // Only entities found by both ID and name are kept, with duplicates removed.
-            tracked = list2.Intersect(list).ToList();
+            tracked = foundByName.Intersect(foundByID).ToList();
         }
 
         public override string ToString()
