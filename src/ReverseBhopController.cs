@@ -42,7 +42,7 @@ namespace Celeste.Mod.hELPER
             ilc.TryGotoNext(i => i.OpCode == Mono.Cecil.Cil.OpCodes.Ldflda);
             var nothingHappens = ilc.MarkLabel();
             ilc.TryGotoNext(i => i.OpCode == Mono.Cecil.Cil.OpCodes.Stind_R4);
-            var label123 = ilc.MarkLabel();
+            var storeSpeedX = ilc.MarkLabel();
 
             ilc.TryGotoPrev(i => i.OpCode == Mono.Cecil.Cil.OpCodes.Ldflda);
             ilc.TryGotoPrev(i => i.OpCode == Mono.Cecil.Cil.OpCodes.Ldflda);
@@ -66,7 +66,7 @@ namespace Celeste.Mod.hELPER
             ilc.Emit(Mono.Cecil.Cil.OpCodes.Ldfld, Player_moveX);
             ilc.Emit(Mono.Cecil.Cil.OpCodes.Conv_R4);
             ilc.Emit(Mono.Cecil.Cil.OpCodes.Mul);
-            ilc.Emit(Mono.Cecil.Cil.OpCodes.Br_S, label123);
+            ilc.Emit(Mono.Cecil.Cil.OpCodes.Br_S, storeSpeedX);
         }
         #endregion
 
