@@ -20,7 +20,7 @@ namespace Celeste.Mod.hELPER
             // An empty flag kills on every frame the player stays inside. Otherwise it kills only
             // while the flag is set.
             if (AssignedFlag.Equals("") || SceneAs<Level>().Session.GetFlag(AssignedFlag))
-                player.Die(new Vector2(0));
+                player.Die(Vector2.Zero);
         }
     }
 }
